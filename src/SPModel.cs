@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Net.NetworkInformation;
 using System.Linq;
 using System.Text.RegularExpressions;
+using File = System.IO.File;
 
 namespace SharePointClassifier
 {
