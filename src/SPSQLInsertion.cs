@@ -366,7 +366,7 @@ namespace SharePointClassifier
         {
             try
             {
-                var SuccessFilePath = spInfo.FullName + "\\success\\";
+                var SuccessFilePath = spInfo.FullName + "\\Success\\";
 
                 var ProfileName = spInfo.Name;
 
@@ -1101,7 +1101,7 @@ namespace SharePointClassifier
         {
             try
             {
-                var SuccessFilePath = spInfo.FullName + @"\failed\";
+                var SuccessFilePath = spInfo.FullName + @"\Failed\";
                 var ProfileName = spInfo.Name;
                 var split = Directory.EnumerateFiles(SuccessFilePath);
                 WriteErrorLog("ReadFailedDumpSPData");
