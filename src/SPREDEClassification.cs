@@ -471,7 +471,7 @@ namespace SharePointClassifier
                                                         CamlQuery camlQuery = new CamlQuery();
                                                         if (LI != "")
                                                             camlQuery.FolderServerRelativeUrl = LI;
-                                                        string caml = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + SecurityElement.Escape(ListItemName) + "</Value></Where></Eq></Query></View>";
+                                                        string caml = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + SecurityElement.Escape(ListItemName) + "</Value></Eq></Where></Query></View>";
                                                         camlQuery.ViewXml = caml;
                                                         var items1 = list.GetItems(camlQuery);
                                                         clientCtx.Load(items1);
@@ -593,7 +593,7 @@ namespace SharePointClassifier
                                                         CamlQuery camlQuery = new CamlQuery();
                                                         if (LI != "")
                                                             camlQuery.FolderServerRelativeUrl = LI;
-                                                        string caml = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + SecurityElement.Escape(ListItemName) + "</Value></Where></Eq></Query></View>";
+                                                        string caml = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + SecurityElement.Escape(ListItemName) + "</Value></Eq></Where></Query></View>";
                                                         camlQuery.ViewXml = caml;
                                                         var items1 = list.GetItems(camlQuery);
                                                         clientCtx.Load(items1);
@@ -1073,7 +1073,7 @@ namespace SharePointClassifier
                                                 CamlQuery camlQuery = new CamlQuery();
                                                 if (LI != "")
                                                     camlQuery.FolderServerRelativeUrl = LI;
-                                                string caml = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + SecurityElement.Escape(ListItemName) + "</Value></Where></Eq></Query></View>";
+                                                string caml = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + SecurityElement.Escape(ListItemName) + "</Value></Eq></Where></Query></View>";
                                                 camlQuery.ViewXml = caml;
                                                 var items1 = list.GetItems(camlQuery);
                                                 clientCtx.Load(items1);
@@ -1145,7 +1145,7 @@ namespace SharePointClassifier
                                                     CamlQuery camlQuery = new CamlQuery();
                                                     if (LI != "")
                                                         camlQuery.FolderServerRelativeUrl = LI;
-                                                    string caml = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + SecurityElement.Escape(ListItemName) + "</Value></Where></Eq></Query></View>";
+                                                    string caml = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + SecurityElement.Escape(ListItemName) + "</Value></Eq></Where></Query></View>";
                                                     camlQuery.ViewXml = caml;
                                                     var items1 = list.GetItems(camlQuery);
                                                     clientCtx.Load(items1);
