@@ -18,12 +18,9 @@ namespace SharePointClassifier
         }
     }
 
+    /// <summary>The type of SPObjectInfo.ObjectType; no caller names a value.</summary>
     public enum SPSecurableObjectTypes
     {
-        Site,
-        Web,
-        List,
-        ListItem
     }
 
     public class WaitingQueue<T> : IEnumerable<T>

@@ -88,7 +88,6 @@ namespace SharePointClassifier
                     ErrorMessage = ex.Message,
                     Criticality = "Low"
                 };
-                findings.Clear();
                 Fullpath = WriteRecord(failed, "");
             }
             return findings;
