@@ -56,8 +56,8 @@ namespace SharePointClassifier.Tests
         public void WriteProfile(string name, int id, string selectedSite = Site, string farmPassword = FarmPassword, int? port = null)
         {
             string db = $"<ServerName>127.0.0.1,{port ?? Sql.Port}</ServerName><DBName>SPClassification</DBName><UserName>sa</UserName><Password>{DbPassword}</Password><Authentication>0</Authentication>";
-            Pattern[] card = { new Pattern("Credit Card Number", @"\b\d{4}[ -]?\d{4}[ -]?\d{4}[ -]?\d{4}\b", 5, 100, "High") };
-            Pattern[] email = { new Pattern("Email Address", @"[\w.]+@[\w.]+\.\w{2,}", 2, 10, "Medium"), card[0] };
+            XElement card = Pattern("Credit Card Number", @"\b\d{4}[ -]?\d{4}[ -]?\d{4}[ -]?\d{4}\b", 5, 100, "High");
+            XElement email = Pattern("Email Address", @"[\w.]+@[\w.]+\.\w{2,}", 2, 10, "Medium");
             new XElement("Profile",
                 new XElement("Name", name), new XElement("ProfileID", id), new XElement("DBConnectionString", db),
                 new XElement("Dataset",
@@ -65,25 +65,20 @@ namespace SharePointClassifier.Tests
                         new XElement("SiteCollectionSelected", 1), new XElement("Server", "http://sp.test.local:8080"))),
                     new XElement("Component", "SharePoint OnPremise"), new XElement("Username", @"TEST\spadmin"), new XElement("Password", farmPassword)),
                 new XElement("FileMask", new XElement("Mode", "Include Selected"), new XElement("Masks", new XElement("FileType", "*.txt")), new XElement("OCREnabled", 0)),
-                new XElement("Templates", Template("PCI DSS", card), Template("GDPR", email)))
+                new XElement("Templates", Template("PCI DSS", card), Template("GDPR", email, card)))
                 .Save(Path.Combine(Dir, "Profiles", name + ".xml"));
         }
 
-        private class Pattern
+        private static XElement Pattern(string name, string expression, int risk, int monetary, string confidence)
         {
-            public readonly XElement Xml;
-
-            public Pattern(string name, string expression, int risk, int monetary, string confidence)
-            {
-                Xml = new XElement("Pattern", new XElement("Name", name), new XElement("Expression", expression),
-                    new XElement("RiskLevel", risk), new XElement("Monetary", monetary), new XElement("Confidence", confidence));
-            }
+            return new XElement("Pattern", new XElement("Name", name), new XElement("Expression", expression),
+                new XElement("RiskLevel", risk), new XElement("Monetary", monetary), new XElement("Confidence", confidence));
         }
 
-        private static XElement Template(string name, Pattern[] patterns)
+        private static XElement Template(string name, params XElement[] patterns)
         {
             return new XElement("Template", new XElement("Name", name),
-                new XElement("Tags", new XElement("Tag", new XElement("Patterns", patterns.Select(p => p.Xml)))));
+                new XElement("Tags", new XElement("Tag", new XElement("Patterns", patterns))));
         }
 
         /// <summary>A farm with one site, web and list holding the items; the account TEST\spadmin / Farm-2026.</summary>
