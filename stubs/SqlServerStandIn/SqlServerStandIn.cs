@@ -4,7 +4,8 @@
 // nothing: it appends each batch, each RPC with its parameter values and each bulk-loaded row to
 // its log file, and answers success. The only state it keeps is the columns of every CREATE TABLE
 // it has received (in this run or found in its log), with which it answers SqlBulkCopy's metadata
-// query.
+// query. A test may set Refuse: a batch that holds that text is logged, then answered with an
+// error, as a server answers a statement that it can't carry out.
 //   SqlServerStandIn.exe PORT LOGFILE      (runs until it is stopped)
 using System;
 using System.Collections.Generic;
@@ -30,6 +31,7 @@ namespace SqlServerStandIn
         private readonly TcpListener m_Listener;
         private readonly string m_LogPath;
         private readonly Dictionary<string, List<Column>> m_Tables = new Dictionary<string, List<Column>>(StringComparer.OrdinalIgnoreCase);
+        public volatile string Refuse;
 
         private class Column
         {
@@ -233,6 +235,12 @@ namespace SqlServerStandIn
                 BulkMetadata(TableName(metadata.Groups[1].Value), reply);
                 return null;
             }
+            string refuse = Refuse;
+            if (refuse != null && text.Contains(refuse))
+            {
+                reply.Error(50000, "The statement was refused.");
+                return null;
+            }
             reply.Done(Done, 0, 0);
             return bulk.Success ? TableName(bulk.Groups[1].Value) : null;
         }
@@ -280,17 +288,7 @@ namespace SqlServerStandIn
             }
             if (columns == null)
             {
-                string text = "Invalid object name '" + table + "'.";
-                reply.Bytes(Error);
-                reply.UShort(4 + 1 + 1 + 2 + text.Length * 2 + 1 + 2 * "SqlServerStandIn".Length + 1 + 4);
-                reply.Int(208);
-                reply.Bytes(1, 16);
-                reply.UShort(text.Length);
-                reply.Bytes(Encoding.Unicode.GetBytes(text));
-                reply.BVarChar("SqlServerStandIn");
-                reply.BVarChar("");
-                reply.Int(1);
-                reply.Done(Done, 0x02, 0);
+                reply.Error(208, "Invalid object name '" + table + "'.");
                 return;
             }
             reply.ColumnMetadata(new[] { new Column { Name = "", Type = IntN, Length = 4 } });
@@ -547,6 +545,21 @@ namespace SqlServerStandIn
                 UShort(status);
                 UShort(0);
                 Bytes(BitConverter.GetBytes(rows));
+            }
+
+            /// <summary>An error of severity 16, which ends the batch.</summary>
+            public void Error(int number, string text)
+            {
+                Bytes(SqlServerStandIn.Error);
+                UShort(4 + 1 + 1 + 2 + text.Length * 2 + 1 + 2 * "SqlServerStandIn".Length + 1 + 4);
+                Int(number);
+                Bytes(1, 16);
+                UShort(text.Length);
+                Bytes(Encoding.Unicode.GetBytes(text));
+                BVarChar("SqlServerStandIn");
+                BVarChar("");
+                Int(1);
+                Done(SqlServerStandIn.Done, 0x02, 0);
             }
 
             public void EnvironmentChange(byte type, Action<TdsWriter> values)
