@@ -89,10 +89,9 @@ namespace SharePointClassifier
                 _bgWorkerInsertToSql.WorkerSupportsCancellation = true;
                 _bgWorkerInsertToSql.DoWork += new DoWorkEventHandler(bgWorkerSqlHelper_DoWork_ForMultipleDB);
                 _bgWorkerInsertToSql.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_bgWorkerInsertToSql_RunWorkerCompleted);
-                _bgWorkerInsertToSql.RunWorkerAsync();
                 m_Extension = "*.txt";
                 _insertSPQueryWaitingList = new Lazy<WaitingQueue<SP_fileInfo>>();
-                GetProfileFileList();
+                _insertQueryWaitingList = new Lazy<WaitingQueue<string>>();
                 CreateColumnInSPFailedDataTable();
                 if (string.IsNullOrEmpty(m_ClassifiedDataPath))
                 {
@@ -110,11 +109,14 @@ namespace SharePointClassifier
                 {
                     Directory.CreateDirectory(m_ClassifiedDataPath);
                 }
+                GetProfileFileList();
                 if (m_bIsCentralSQLRunning)
                 {
                     m_bIsSPSuccessTableExist = CheckTableExistance(m_ObjSqlConnection, "tblSharePointSensitiveData");
                     m_bIsSPFailedTableExist = CheckTableExistance(m_ObjSqlConnection, "tblSPErrorInfo");
                 }
+                m_FileLastUpdateTime = new FileInfo(m_DllFolderPath + @"\dbinfo.dat").LastWriteTime;
+                _bgWorkerInsertToSql.RunWorkerAsync();
                 WriteErrorLog("SP Component Intialize : ");
             }
             catch (Exception ex)
@@ -474,10 +476,10 @@ namespace SharePointClassifier
                                     sqlConn.Open();
 
                                 string strSharePointServer = string.Empty;
-                                sqlComm.CommandText = GetQuery(Sqlquery_all, sqlComm, ref strSharePointServer);
-                                DumpQueryLog(sqlComm.CommandText);
                                 try
                                 {
+                                    sqlComm.CommandText = GetQuery(Sqlquery_all, sqlComm, ref strSharePointServer);
+                                    DumpQueryLog(sqlComm.CommandText);
                                     if (!string.IsNullOrEmpty(strSharePointServer))
                                     {
                                         sqlComm.ExecuteNonQuery();
@@ -487,6 +489,7 @@ namespace SharePointClassifier
                                 {
                                     
                                     WriteErrorLog("ExecuteNonQuery 1 Catch : Error : " + ex.Message);
+                                    bIsServerInserted = false;
                                 }
                                 sqlComm.CommandText = @"if not Exists(select SharePointServer from SharePointServerDetails where SharePointServer = @SharePointServer)
                                                                 begin
@@ -591,6 +594,7 @@ namespace SharePointClassifier
             {
                 foreach (var obj_DumpFiles in map_SPFailedFilePathList)
                 {
+                    m_SPFailedFilePath = obj_DumpFiles.Value;
                     var split = Directory.EnumerateFiles(obj_DumpFiles.Value);
                     WriteErrorLog("ReadFailedDumpSPData_forMultipleDB");
                     lock (Locker_Failed)
@@ -1010,10 +1014,10 @@ namespace SharePointClassifier
                             }
 
                             string strSharePointServer = string.Empty;
-                            sqlComm.CommandText = GetQuery(Sqlquery_all, sqlComm, ref strSharePointServer);
-                            DumpQueryLog(sqlComm.CommandText);
                             try
                             {
+                                sqlComm.CommandText = GetQuery(Sqlquery_all, sqlComm, ref strSharePointServer);
+                                DumpQueryLog(sqlComm.CommandText);
                                 if (!string.IsNullOrEmpty(strSharePointServer))
                                 {
                                     sqlComm.ExecuteNonQuery();
@@ -1022,6 +1026,7 @@ namespace SharePointClassifier
                             catch (Exception ex)
                             {
                                 WriteErrorLog("ExecuteNonQuery 1 Catch : Error : " + ex.Message);
+                                bIsServerInserted = false;
                             }
                                 
                             sqlComm.CommandText = @"if not Exists(select SharePointServer from SharePointServerDetails where SharePointServer = @SharePointServer)
@@ -1102,6 +1107,7 @@ namespace SharePointClassifier
             try
             {
                 var SuccessFilePath = spInfo.FullName + @"\Failed\";
+                m_SPFailedFilePath = SuccessFilePath;
                 var ProfileName = spInfo.Name;
                 var split = Directory.EnumerateFiles(SuccessFilePath);
                 WriteErrorLog("ReadFailedDumpSPData");
@@ -1213,15 +1219,17 @@ namespace SharePointClassifier
                             string ErrorTime = dr["ErrorTime"].ToString();
                             string Criticality = dr["Criticality"].ToString();
                             string myString = string.Format(@"<pfs><pi>{0}</pi><ct>{1}</ct><as>{2}</as><ap>{3}</ap><lin>{4}</lin><lii>{5}</lii><scu>{6}</scu><wu>{7}</wu><ln>{8}</ln><obt>{9}</obt><obn>{10}</obn><em>{11}</em><et>{12}</et><cri>{13}</cri><srv>{14}</srv></pfs>", _When, ClassificationType, AgentServer, AbsolutePath, ListItemName, ListItemId, SiteCollectionURL, WebURL, ListName, ObjectType, ObjectName, ErrorMessage, ErrorTime, Criticality, MailPath);
-                            myString += myString;
+                            sb += myString;
                             if (i > 100)
                             {
-                                File.AppendAllText(m_SPFailedFilePath + "\\" + System.DateTime.Now.Ticks.ToString() + ".txt", myString);
+                                File.AppendAllText(m_SPFailedFilePath + "\\" + System.DateTime.Now.Ticks.ToString() + ".txt", sb);
+                                sb = string.Empty;
+                                i = 0;
                             }
-                            if (!string.IsNullOrEmpty(sb))
-                            {
-                                File.AppendAllText(m_SPFailedFilePath + "\\" + System.DateTime.Now.Ticks.ToString() + ".txt", myString);
-                            }
+                        }
+                        if (!string.IsNullOrEmpty(sb))
+                        {
+                            File.AppendAllText(m_SPFailedFilePath + "\\" + System.DateTime.Now.Ticks.ToString() + ".txt", sb);
                         }
                         m_SPFailedDataTable.Clear();
                     }
@@ -1337,7 +1345,7 @@ namespace SharePointClassifier
                                 }
                                 catch
                                 {
-
+                                    throw;
                                 }
                             }
                         }
@@ -1351,6 +1359,7 @@ namespace SharePointClassifier
                 {
                     WriteErrorLog("Function Name : GetQuery , Error :" + strQuery);
                 }
+                throw;
             }
             return strQuery;
         }
@@ -1478,7 +1487,7 @@ namespace SharePointClassifier
                   patterns.SiteCollectionURL.Replace("'", "''"), patterns.WebURL.Replace("'", "''"), patterns.ListName.ToString().Replace("'", "''"), patterns.ObjectType.ToString().Replace("'", "''"),
                   patterns.ObjectName.ToString().Replace("'", "''"), lMonetaryValue, lExtCount, templateNames.Replace("'", "''"), AbsolutePathChecksum, AbsolutePathLength) + ";";
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { throw; }
             yield return sqlQuery;
         }
 
@@ -1530,6 +1539,7 @@ namespace SharePointClassifier
                 if (m_FileLastUpdateTime != objFileInfo.LastWriteTime)
                 {
                     bIsFileUpdate = true;
+                    m_FileLastUpdateTime = objFileInfo.LastWriteTime;
                 }
 
             }
