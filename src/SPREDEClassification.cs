@@ -165,6 +165,20 @@ namespace SharePointClassifier
                 }
                 LepDbConnStr = sqlConnection.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI").Replace("Integrated Security=False", "");
             }
+            else if (System.IO.File.Exists(path))
+            {
+                string[] dat = System.IO.File.ReadAllLines(path, Encoding.Unicode);
+                sqlConnection.DataSource = dat[1];
+                sqlConnection.IntegratedSecurity = true;
+                if (int.Parse(dat[2]) == 0)
+                {
+                    sqlConnection.IntegratedSecurity = false;
+                    sqlConnection.UserID = dat[3];
+                    sqlConnection.Password = SysazoDDCPro.SysazoEncryption.DecryptString(dat[4]);
+                }
+                sqlConnection.InitialCatalog = dat[5];
+                LepDbConnStr = sqlConnection.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI").Replace("Integrated Security=False", "");
+            }
             return LepDbConnStr;
         }
 
@@ -958,6 +972,10 @@ namespace SharePointClassifier
                                         if (singpleprofile.FolderPath == siteURL && singpleprofile.SiteCollectionSelected == 1)
                                         {
                                             profile = existingprofile;
+                                            if (m_ObjProfile_M == null)
+                                            {
+                                                m_ObjProfile_M = existingprofile;
+                                            }
                                             SiteCollectionSelected = true;
                                             WriteErrorLog("SPDeclassification", "Site collection selected in another profile with ID: " + existingprofile.ProfileID.ToString(), "", false, false);
                                             break;

@@ -42,15 +42,17 @@ namespace SharePointClassifier.Tests
             }
         }
 
-        [Fact]
-        public void Declassify_UsesAnotherProfileThatSelectsTheSite_AndRecordsAnErrorForADocumentThatIsGone()
+        [Theory]
+        [InlineData("3")]
+        [InlineData("7")]
+        public void Declassify_UsesAnotherProfileThatSelectsTheSite_AndRecordsAnErrorForADocumentThatIsGone(string profileId)
         {
             using (Workspace workspace = new Workspace())
             {
                 workspace.WriteProfile("HR", 3, "http://sp.test.local/sites/other");
                 workspace.WriteProfile("Legal", 4);
                 workspace.WriteFarm(Tagged(1, "Payments.txt", Card + Email, "*t>PCI DSS*/t>*t>GDPR*/t>", 1));
-                workspace.Run("declassify", workspace.WriteRequest(("3", 1, "Payments.txt", "Credit Card Number"), ("3", 99, "Gone.txt", "Email Address")));
+                workspace.Run("declassify", workspace.WriteRequest((profileId, 1, "Payments.txt", "Credit Card Number"), (profileId, 99, "Gone.txt", "Email Address")));
 
                 Assert.Equal("<div>*ps>" + Email + "*/ps></div>", workspace.Field(1, "LSTag1"));
                 Assert.Contains("SET ClassificationType = N'Email Address', RiskLevel = 2, MonetaryValue = 10 ,Count =  1 ,Compliance = N'GDPR'", workspace.SqlText);

@@ -49,10 +49,11 @@ namespace SharePointClassifier.Tests
             using (Workspace workspace = new Workspace())
             {
                 workspace.WriteProfile("HR", 3, farmPassword: farmPassword);
+                workspace.WriteCentralDbInfo();
                 workspace.WriteFarm(Workspace.Item(1, "Payments.txt", "Card 4111 1111 1111 1111"));
                 workspace.Run("reclassify", workspace.WriteRequest((profileId, itemId, name, "")));
 
-                string statement = workspace.DumpedQueries.Split('\n').Single(l => l.Contains("INSERT INTO [tblSPErrorInfo]"));
+                string statement = workspace.SqlText.Split('\n').Single(l => l.Contains("INSERT INTO [tblSPErrorInfo]"));
                 Assert.Contains("Values (" + profileId + ", N'http://sp.test.local:8080'", statement);
                 Assert.Contains("N'" + name + "',", statement);
                 Assert.Contains("N'" + message + "'", statement);

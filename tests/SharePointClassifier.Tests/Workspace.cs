@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using StandIn = SqlServerStandIn.SqlServerStandIn;
@@ -67,6 +68,12 @@ namespace SharePointClassifier.Tests
                 new XElement("FileMask", new XElement("Mode", "Include Selected"), new XElement("Masks", new XElement("FileType", "*.txt")), new XElement("OCREnabled", 0)),
                 new XElement("Templates", Template("PCI DSS", card), Template("GDPR", email, card)))
                 .Save(Path.Combine(Dir, "Profiles", name + ".xml"));
+        }
+
+        /// <summary>dbinfo.dat: the central database, UTF-16 lines after a first one that is not read.</summary>
+        public void WriteCentralDbInfo()
+        {
+            File.WriteAllLines(Path.Combine(Dir, "dbinfo.dat"), new[] { "", "127.0.0.1," + Sql.Port, "0", "sa", DbPassword, "SPClassification" }, Encoding.Unicode);
         }
 
         private static XElement Pattern(string name, string expression, int risk, int monetary, string confidence)
