@@ -158,7 +158,7 @@ namespace SharePointClassifier
         public object Clone()
         {
             // Only the name string is held, so a memberwise copy is already a full copy.
-            return (SPBasePermissions)this.MemberwiseClone();
+            return this.MemberwiseClone();
         }
         #endregion
     }
@@ -228,8 +228,7 @@ namespace SharePointClassifier
                     // With no folder given, logs go to SPLogs beside the assembly.
                     if (string.IsNullOrEmpty(LogFolderpath))
                     {
-                        string strDirectoryName1 = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                        LogFolderpath = strDirectoryName1.TrimEnd('\\') + "\\SPLogs";
+                        LogFolderpath = strDirectoryName.TrimEnd('\\') + "\\SPLogs";
                     }
                     if (!Directory.Exists(LogFolderpath))
                     {

@@ -142,7 +142,7 @@ namespace SharePointClassifier
             System.Data.SqlClient.SqlConnectionStringBuilder sqlConnection = new System.Data.SqlClient.SqlConnectionStringBuilder();
 
             string path = GetCurrentPath + @"\dbinfo.dat";
-            if ((object)m_ObjProfile_M != null)
+            if (m_ObjProfile_M != null)
             {
                 String str1 = m_ObjProfile_M.DBConnectionString.ToString();
                 String[] _str = System.Text.RegularExpressions.Regex.Split(str1, @"</");
@@ -199,7 +199,7 @@ namespace SharePointClassifier
             }
             catch (Exception ex)
             {
-                WriteErrorLog("SPSQL", "Error " + ex.Message.ToString(), "", false, false);
+                WriteErrorLog("SPSQL", "Error " + ex.Message, "", false, false);
             }
         }
 
@@ -278,7 +278,7 @@ namespace SharePointClassifier
             }
             catch (Exception ex)
             {
-                WriteErrorLog("SPSQL", "Error " + ex.Message.ToString(), "", false, false);
+                WriteErrorLog("SPSQL", "Error " + ex.Message, "", false, false);
                 return "";
             }
             complianceLevelList = "<cps>" + complianceLevelList + "</cps>";
@@ -311,7 +311,7 @@ namespace SharePointClassifier
             }
             catch (Exception ex)
             {
-                WriteErrorLog("SPSQL", "Error " + ex.Message.ToString(), "", false, false);
+                WriteErrorLog("SPSQL", "Error " + ex.Message, "", false, false);
             }
         }
 
@@ -362,8 +362,7 @@ namespace SharePointClassifier
                             IEnumerable<XMLManager.Profile> query = from Profile in pProfileList.Value.AsEnumerable()
                                                                     where Profile.ProfileID == nProfileId
                                                                     select Profile;
-                            XMLManager.Profile profile = new XMLManager.Profile();
-                            profile = query.FirstOrDefault();
+                            XMLManager.Profile profile = query.FirstOrDefault();
                             m_ObjProfile_M = profile;
                             if (profile != null)
                             {
@@ -382,7 +381,7 @@ namespace SharePointClassifier
                                 {
                                     IsClassified = false;
                                 }
-                                DataDiscovery dataDiscovery = new DataDiscovery((XMLManager.Profile)profile);
+                                DataDiscovery dataDiscovery = new DataDiscovery(profile);
                                 if (pSPReclassificationDetail.Count > 0)
                                 {
                                     string strUsername = profile.Dataset.Username;
@@ -467,7 +466,6 @@ namespace SharePointClassifier
                                                         }
                                                         catch (Exception ex)
                                                         {
-                                                            ex1.Message.ToString();
                                                             if (ex.Message.Contains("not found"))
                                                             {
 
@@ -558,15 +556,15 @@ namespace SharePointClassifier
                                                 {
                                                     clientCtx.Load(li);
                                                     clientCtx.ExecuteQuery();
-                                                    string URL1 = ((Dictionary<string, object>)li.FieldValues)["FileRef"].ToString();
+                                                    string URL1 = li.FieldValues["FileRef"].ToString();
                                                     string exact2 = objSPClassification.GetExactSite(AbsolutePath);
                                                     string URL2 = exact2 + URL1;
 
                                                     #region users library fix
                                                     if (URL2.Contains("_.") && !AbsolutePath.Contains("_."))
                                                     {
-                                                        string LiName = ((Dictionary<string, object>)li.FieldValues)["FileLeafRef"].ToString();
-                                                        string LiFixName = ((Dictionary<string, object>)li.FieldValues)["Title"].ToString();
+                                                        string LiName = li.FieldValues["FileLeafRef"].ToString();
+                                                        string LiFixName = li.FieldValues["Title"].ToString();
                                                         URL2 = URL2.Replace(LiName, LiFixName);
                                                     }
 
@@ -625,7 +623,7 @@ namespace SharePointClassifier
                                                             continue;
                                                         }
                                                     }
-                                                    string TargetListItemName = ((Dictionary<string, object>)li.FieldValues)["FileLeafRef"].ToString();
+                                                    string TargetListItemName = li.FieldValues["FileLeafRef"].ToString();
                                                     string extension = TargetListItemName.Substring(TargetListItemName.LastIndexOf('.') + 1);
                                                     int number = 0;
                                                     bool isNumber = int.TryParse(extension, out number);
@@ -633,15 +631,15 @@ namespace SharePointClassifier
                                                     {
                                                         try
                                                         {
-                                                            TargetListItemName = ((Dictionary<string, object>)li.FieldValues)["Title"].ToString();
+                                                            TargetListItemName = li.FieldValues["Title"].ToString();
                                                         }
                                                         catch (Exception ex)
                                                         {
-                                                            TargetListItemName = ((Dictionary<string, object>)li.FieldValues)["FileLeafRef"].ToString();
+                                                            TargetListItemName = li.FieldValues["FileLeafRef"].ToString();
                                                         }
                                                         if (TargetListItemName == "")
                                                         {
-                                                            TargetListItemName = ((Dictionary<string, object>)li.FieldValues)["FileLeafRef"].ToString();
+                                                            TargetListItemName = li.FieldValues["FileLeafRef"].ToString();
                                                         }
                                                     }
                                                     WriteErrorLog("SPReclassification", "Target List Item aquired :" + TargetListItemName, "", false, false);
@@ -714,7 +712,7 @@ namespace SharePointClassifier
 
 
                                                     List<string> strImageExtensions = new List<string>() { ".png", ".jpg", ".bmp", ".tif", ".gif", ".ico", ".tga", ".pcx", ".wbmp", ".wmf", ".jp2", ".jpc", ".pgx", ".pnm", ".ras", ".mng", ".ska", ".raw", ".psd", ".tiff", ".jpeg", ".pcx", ".ska", ".emf", ".webp", ".heif", ".svg", ".ai", ".eps", ".jpe", ".jif" };
-                                                    string contentType = ((Dictionary<string, object>)li.FieldValues)["FileRef"].ToString();
+                                                    string contentType = li.FieldValues["FileRef"].ToString();
                                                     if (!string.IsNullOrEmpty(contentType))
                                                     {
                                                         string extension1 = contentType.Substring(contentType.LastIndexOf('.')).ToLower();
@@ -803,7 +801,7 @@ namespace SharePointClassifier
                                                         finally
                                                         {
                                                             if (objTag != null)
-                                                                ((IDisposable)objTag).Dispose();
+                                                                objTag.Dispose();
                                                         }
                                                     }
                                                     else
@@ -833,7 +831,7 @@ namespace SharePointClassifier
                                             }
                                             catch (Exception ex)
                                             {
-                                                WriteErrorLog("SPReclassification", "Error " + ex.Message.ToString(), "", false, false);
+                                                WriteErrorLog("SPReclassification", "Error " + ex.Message, "", false, false);
                                                 if (ex.Message.Contains("Item does not exist"))
                                                 {
                                                     string LC = AbsolutePath.Replace("'", "''");
@@ -849,7 +847,7 @@ namespace SharePointClassifier
                                     finally
                                     {
                                         if (objSPClassification != null)
-                                            ((IDisposable)objSPClassification).Dispose();
+                                            objSPClassification.Dispose();
                                     }
                                 }
                                 dataDiscovery.Dispose();
@@ -886,7 +884,7 @@ namespace SharePointClassifier
                                 }
                                 else
                                 {
-                                    logError(nProfileId, CentralAdminURL1, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: " + ex.Message.ToString(), "Low");
+                                    logError(nProfileId, CentralAdminURL1, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: " + ex.Message, "Low");
                                 }
                             }
                         }
@@ -896,7 +894,7 @@ namespace SharePointClassifier
             }
             catch (Exception ex)
             {
-                WriteErrorLog("SPReclassificaiton", "Error " + ex.Message.ToString(), "", false, false);
+                WriteErrorLog("SPReclassificaiton", "Error " + ex.Message, "", false, false);
             }
             WriteErrorLog("SPReclassification", "Function Exit", "", false, false);
             GC.Collect();
@@ -944,8 +942,7 @@ namespace SharePointClassifier
                             IEnumerable<XMLManager.Profile> query = from Profile in pProfileList.Value.AsEnumerable()
                                                                     where Profile.ProfileID == nProfileId
                                                                     select Profile;
-                            XMLManager.Profile profile = new XMLManager.Profile();
-                            profile = query.FirstOrDefault();
+                            XMLManager.Profile profile = query.FirstOrDefault();
                             m_ObjProfile_M = profile;
                             if (profile != null)
                             {
@@ -1074,7 +1071,6 @@ namespace SharePointClassifier
                                                 }
                                                 catch (Exception ex)
                                                 {
-                                                    ex1.Message.ToString();
                                                     if (ex.Message.Contains("not found"))
                                                     {
                                                         WriteErrorLog("SPDeclassification", "List Item does not exist with same ID or name", "", false, false);
@@ -1119,13 +1115,13 @@ namespace SharePointClassifier
                                             SharePointClassification hp = new SharePointClassification();
                                             try
                                             {
-                                                string URL1 = ((Dictionary<string, object>)li.FieldValues)["FileRef"].ToString();
+                                                string URL1 = li.FieldValues["FileRef"].ToString();
                                                 string exact2 = hp.GetExactSite(AbsolutePath);
                                                 string URL2 = exact2 + URL1;
                                                 if (URL2.Contains("_.") && !AbsolutePath.Contains("_."))
                                                 {
-                                                    string LiName = ((Dictionary<string, object>)li.FieldValues)["FileLeafRef"].ToString();
-                                                    string LiFixName = ((Dictionary<string, object>)li.FieldValues)["Title"].ToString();
+                                                    string LiName = li.FieldValues["FileLeafRef"].ToString();
+                                                    string LiFixName = li.FieldValues["Title"].ToString();
                                                     URL2 = URL2.Replace(LiName, LiFixName);
                                                 }
                                                 if (URL2 != AbsolutePath)
@@ -1182,7 +1178,7 @@ namespace SharePointClassifier
                                                         continue;
                                                     }
                                                 }
-                                                string TargetListItemName = ((Dictionary<string, object>)li.FieldValues)["FileLeafRef"].ToString();
+                                                string TargetListItemName = li.FieldValues["FileLeafRef"].ToString();
                                                 string extension = TargetListItemName.Substring(TargetListItemName.LastIndexOf('.') + 1);
                                                 int number = 0;
                                                 bool isNumber = int.TryParse(extension, out number);
@@ -1190,16 +1186,16 @@ namespace SharePointClassifier
                                                 {
                                                     try
                                                     {
-                                                        TargetListItemName = ((Dictionary<string, object>)li.FieldValues)["Title"].ToString();
+                                                        TargetListItemName = li.FieldValues["Title"].ToString();
                                                     }
                                                     catch (Exception ex)
                                                     {
-                                                        TargetListItemName = ((Dictionary<string, object>)li.FieldValues)["FileLeafRef"].ToString();
+                                                        TargetListItemName = li.FieldValues["FileLeafRef"].ToString();
                                                     }
 
                                                     if (TargetListItemName == "")
                                                     {
-                                                        TargetListItemName = ((Dictionary<string, object>)li.FieldValues)["FileLeafRef"].ToString();
+                                                        TargetListItemName = li.FieldValues["FileLeafRef"].ToString();
                                                     }
                                                 }
                                                 WriteErrorLog("SPDeclassification", "List Item aquired: " + TargetListItemName, "", false, false);
@@ -1318,7 +1314,6 @@ namespace SharePointClassifier
                                                     long riskLevelResultantValue = 0;
                                                     long monetoryValueResultantValue = 0;
                                                     long tempCount = 0;
-                                                    string strRiskControlSerialized = "";
                                                     string PolicyNameString = "";
                                                     PatternElement patternElement = new PatternElement();
                                                     foreach (var box in patternsspddc)
@@ -1345,7 +1340,6 @@ namespace SharePointClassifier
                                                     }
                                                     string complianceLevelList = string.Empty;
                                                     string complianceLevelList1 = string.Empty;
-                                                    List<Template> templates = profile.Templates.TemplateList;
                                                     foreach (Template templ in profile.Templates.TemplateList)
                                                     {
                                                         foreach (Tag tag in templ.Tags.TagList)
@@ -1415,13 +1409,13 @@ namespace SharePointClassifier
                                                 finally
                                                 {
                                                     if (objTag != null)
-                                                        ((IDisposable)objTag).Dispose();
+                                                        objTag.Dispose();
                                                 }
                                             }
                                             finally
                                             {
                                                 if (hp != null)
-                                                    ((IDisposable)hp).Dispose();
+                                                    hp.Dispose();
                                             }
                                         }
                                         else
@@ -1432,7 +1426,7 @@ namespace SharePointClassifier
                                     }
                                     catch (Exception ex)
                                     {
-                                        WriteErrorLog("SPDeclassification", "Error " + ex.Message.ToString(), "", false, false);
+                                        WriteErrorLog("SPDeclassification", "Error " + ex.Message, "", false, false);
                                         if (ex.Message.Contains("Item does not exist"))
                                         {
                                             string LC = AbsolutePath.Replace("'", "''");
@@ -1440,7 +1434,7 @@ namespace SharePointClassifier
                                                                 WHERE AbsolutePath = N'" + LC + "'");
                                             ExecuteCommand(sqlCommand);
                                         }
-                                        logError(nProfileId, centalAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: " + ex.Message.ToString(), "Low");
+                                        logError(nProfileId, centalAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: " + ex.Message, "Low");
                                     }
                                 }
 
@@ -1477,7 +1471,7 @@ namespace SharePointClassifier
                                 }
                                 else
                                 {
-                                    logError(nProfileId, centalAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: " + ex.Message.ToString(), "Low");
+                                    logError(nProfileId, centalAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: " + ex.Message, "Low");
                                 }
                             }
                         }

@@ -393,7 +393,6 @@ namespace SharePointClassifier
                             _insertSPQueryWaitingList.Value.Enqueue(ObjSP_fileInfo);
                         }
                     }
-                    fileList.Count();
                     if (iEnumerateResidueDumpsCount > 30)
                     {
                         iEnumerateResidueDumpsCount = 0;
@@ -549,7 +548,7 @@ namespace SharePointClassifier
                 string connString = sb.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI");
                 using (SqlConnection sqlConn = new SqlConnection(connString.TrimEnd(';') + ";Connection TimeOut=300"))
                 {
-                    if (sqlConn.State.ToString() == "Closed")
+                    if (sqlConn.State == ConnectionState.Closed)
                     {
                         sqlConn.Open();
                     }
@@ -917,7 +916,7 @@ namespace SharePointClassifier
                 string connString = sb.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI");
                 using (SqlConnection sqlConn = new SqlConnection(connString.TrimEnd(';') + ";Connection TimeOut=300"))
                 {
-                    if (sqlConn.State.ToString() == "Closed")
+                    if (sqlConn.State == ConnectionState.Closed)
                     {
                         sqlConn.Open();
                     }
@@ -1089,7 +1088,6 @@ namespace SharePointClassifier
                             _insertQueryWaitingList.Value.Enqueue(objfile.FullName);
                         }
                     }
-                    fileList.Count();
                     if (iEnumerateResidueDumpsCount > 30)
                     {
                         iEnumerateResidueDumpsCount = 0;
