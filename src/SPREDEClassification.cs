@@ -99,9 +99,9 @@ namespace SharePointClassifier
                 string scheduledLocation = location.TrimEnd('\\');
                 DirectoryInfo dinfo = Directory.GetParent(scheduledLocation.EndsWith("\\") ? scheduledLocation : scheduledLocation + "\\");
 
-                string strWelcome = dinfo.Parent.FullName;
+                string parentFolder = dinfo.Parent.FullName;
 
-                return strWelcome;
+                return parentFolder;
             }
         }
 
@@ -138,24 +138,24 @@ namespace SharePointClassifier
 
         private string GetCentralDbConnString()
         {
-            string LepDbConnStr = string.Empty;
+            string connectionString = string.Empty;
             System.Data.SqlClient.SqlConnectionStringBuilder sqlConnection = new System.Data.SqlClient.SqlConnectionStringBuilder();
 
             string path = GetCurrentPath + @"\dbinfo.dat";
             if (m_ObjProfile_M != null)
             {
-                String str1 = m_ObjProfile_M.DBConnectionString.ToString();
-                String[] _str = System.Text.RegularExpressions.Regex.Split(str1, @"</");
-                string ServerName = System.Text.RegularExpressions.Regex.Split(_str[0], @">").LastOrDefault();
-                string _strDBName = System.Text.RegularExpressions.Regex.Split(_str[1], @">").LastOrDefault();
-                string _strUserName = System.Text.RegularExpressions.Regex.Split(_str[2], @">").LastOrDefault();
-                string _strPw = System.Text.RegularExpressions.Regex.Split(_str[3], @">").LastOrDefault();
-                string _istrue = System.Text.RegularExpressions.Regex.Split(_str[4], @">").LastOrDefault();
-                if (_str.Length > 3)
+                String dbConnectionString = m_ObjProfile_M.DBConnectionString.ToString();
+                String[] elements = System.Text.RegularExpressions.Regex.Split(dbConnectionString, @"</");
+                string ServerName = System.Text.RegularExpressions.Regex.Split(elements[0], @">").LastOrDefault();
+                string _strDBName = System.Text.RegularExpressions.Regex.Split(elements[1], @">").LastOrDefault();
+                string _strUserName = System.Text.RegularExpressions.Regex.Split(elements[2], @">").LastOrDefault();
+                string _strPw = System.Text.RegularExpressions.Regex.Split(elements[3], @">").LastOrDefault();
+                string _strAuthentication = System.Text.RegularExpressions.Regex.Split(elements[4], @">").LastOrDefault();
+                if (elements.Length > 3)
                 {
                     sqlConnection.DataSource = ServerName; //Server Name
                     sqlConnection.IntegratedSecurity = true;
-                    if (int.Parse(_istrue) == 0)
+                    if (int.Parse(_strAuthentication) == 0)
                     {
                         sqlConnection.IntegratedSecurity = false;
                         sqlConnection.UserID = _strUserName;
@@ -163,7 +163,7 @@ namespace SharePointClassifier
                     }
                     sqlConnection.InitialCatalog = _strDBName; //Database Name
                 }
-                LepDbConnStr = sqlConnection.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI").Replace("Integrated Security=False", "");
+                connectionString = sqlConnection.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI").Replace("Integrated Security=False", "");
             }
             else if (System.IO.File.Exists(path))
             {
@@ -177,9 +177,9 @@ namespace SharePointClassifier
                     sqlConnection.Password = SysazoDDCPro.SysazoEncryption.DecryptString(dat[4]);
                 }
                 sqlConnection.InitialCatalog = dat[5];
-                LepDbConnStr = sqlConnection.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI").Replace("Integrated Security=False", "");
+                connectionString = sqlConnection.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI").Replace("Integrated Security=False", "");
             }
-            return LepDbConnStr;
+            return connectionString;
         }
 
         private void ExecuteCommand(string sqlCommand)
@@ -334,9 +334,9 @@ namespace SharePointClassifier
                         string siteURL = site.FirstOrDefault().SiteCollectionURL;
 
 
-                        string ProfileId1 = pSPReclassificationDetail.FirstOrDefault().ProfileId;
-                        int nProfileId = int.Parse(ProfileId1);
-                        string CentralAdminURL1 = pSPReclassificationDetail.FirstOrDefault().CentralAdminURL;
+                        string profileid = pSPReclassificationDetail.FirstOrDefault().ProfileId;
+                        int nProfileId = int.Parse(profileid);
+                        string centralAdminURL = pSPReclassificationDetail.FirstOrDefault().CentralAdminURL;
                         WriteErrorLog("SPReclassification", "Site Collection URL: " + siteURL, "", false, false);
                         WriteErrorLog("SPReclassification", "Objects under the above Site Collection: " + site.Count().ToString(), "", false, false);
                         bool SiteCollectionSelected = false;
@@ -366,9 +366,9 @@ namespace SharePointClassifier
                             m_ObjProfile_M = profile;
                             if (profile != null)
                             {
-                                var sheepSharefolders = profile.Dataset.Sharefolders;
-                                var mathingSharefolders = sheepSharefolders.Where(x => x.FolderPath.Equals(siteURL)).Where(y => y.SiteCollectionSelected == 1);
-                                if (mathingSharefolders.Count() != 0)
+                                var sharefolders = profile.Dataset.Sharefolders;
+                                var matchingSharefolders = sharefolders.Where(x => x.FolderPath.Equals(siteURL)).Where(y => y.SiteCollectionSelected == 1);
+                                if (matchingSharefolders.Count() != 0)
                                 {
                                     SiteCollectionSelected = true;
                                 }
@@ -406,12 +406,12 @@ namespace SharePointClassifier
                                     string errorMessage = "";
                                     ClientContext clientCtx = new ClientContext(siteURL);
                                     objValidateCentralAdmin.ValidateCredentialsAndGet(ref clientCtx, IsClassified, siteURL, strUsername, strPwd, "", ref errorMessage);
-                                    Site SiteColection = clientCtx.Site;
-                                    Microsoft.SharePoint.Client.Web rootWeb = SiteColection.RootWeb;
-                                    clientCtx.Load(SiteColection);
+                                    Site siteCollection = clientCtx.Site;
+                                    Microsoft.SharePoint.Client.Web rootWeb = siteCollection.RootWeb;
+                                    clientCtx.Load(siteCollection);
                                     clientCtx.Load(rootWeb);
-                                    WebCollection webcol1 = rootWeb.Webs;
-                                    clientCtx.Load(webcol1);
+                                    WebCollection webs = rootWeb.Webs;
+                                    clientCtx.Load(webs);
 
                                     clientCtx.ExecuteQuery();
                                     WriteErrorLog("SPReclassification", "Client context successfully created", "", false, false);
@@ -430,7 +430,7 @@ namespace SharePointClassifier
                                             WriteErrorLog("SPReclassification", "Processing list item: " + ListItemName, "", false, false);
                                             try
                                             {
-                                                Microsoft.SharePoint.Client.Web subweb = SiteColection.OpenWeb(DecodeUriRef(WebURL));
+                                                Microsoft.SharePoint.Client.Web subweb = siteCollection.OpenWeb(DecodeUriRef(WebURL));
                                                 clientCtx.Load(subweb);
                                                 clientCtx.ExecuteQuery();
                                                 clientCtx.Load(subweb.Lists);
@@ -474,7 +474,7 @@ namespace SharePointClassifier
                                                                 WHERE AbsolutePath = N'" + LCS + "'");
                                                                 ExecuteCommand(sqlCommand1);
                                                                 WriteErrorLog("SPReclassification", "List Item does not exist with the same name or id", "", false, false);
-                                                                logError(nProfileId, CentralAdminURL1, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Object could not be found", "Low");
+                                                                logError(nProfileId, centralAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Object could not be found", "Low");
                                                                 continue;
                                                             }
                                                         }
@@ -485,11 +485,11 @@ namespace SharePointClassifier
                                                             camlQuery.FolderServerRelativeUrl = LI;
                                                         string caml = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + SecurityElement.Escape(ListItemName) + "</Value></Eq></Where></Query></View>";
                                                         camlQuery.ViewXml = caml;
-                                                        var items1 = list.GetItems(camlQuery);
-                                                        clientCtx.Load(items1);
+                                                        var items = list.GetItems(camlQuery);
+                                                        clientCtx.Load(items);
                                                         clientCtx.ExecuteQuery();
-                                                        if (items1.Count > 0)
-                                                            li = items1.First();
+                                                        if (items.Count > 0)
+                                                            li = items.First();
                                                         else
                                                         {
                                                             string LC = AbsolutePath.Replace("'", "''");
@@ -497,7 +497,7 @@ namespace SharePointClassifier
                                                                 WHERE AbsolutePath = N'" + LC + "'");
                                                             ExecuteCommand(sqlCommand);
                                                             WriteErrorLog("SPReclassification", "List Item does not exist with the same name or id", "", false, false);
-                                                            logError(nProfileId, CentralAdminURL1, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Object could not be found", "Low");
+                                                            logError(nProfileId, centralAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Object could not be found", "Low");
                                                             continue;
                                                         }
                                                     }
@@ -556,20 +556,20 @@ namespace SharePointClassifier
                                                 {
                                                     clientCtx.Load(li);
                                                     clientCtx.ExecuteQuery();
-                                                    string URL1 = li.FieldValues["FileRef"].ToString();
-                                                    string exact2 = objSPClassification.GetExactSite(AbsolutePath);
-                                                    string URL2 = exact2 + URL1;
+                                                    string fileRef = li.FieldValues["FileRef"].ToString();
+                                                    string exactSite = objSPClassification.GetExactSite(AbsolutePath);
+                                                    string itemURL = exactSite + fileRef;
 
                                                     #region users library fix
-                                                    if (URL2.Contains("_.") && !AbsolutePath.Contains("_."))
+                                                    if (itemURL.Contains("_.") && !AbsolutePath.Contains("_."))
                                                     {
                                                         string LiName = li.FieldValues["FileLeafRef"].ToString();
                                                         string LiFixName = li.FieldValues["Title"].ToString();
-                                                        URL2 = URL2.Replace(LiName, LiFixName);
+                                                        itemURL = itemURL.Replace(LiName, LiFixName);
                                                     }
 
                                                     #endregion
-                                                    if (URL2 != AbsolutePath)
+                                                    if (itemURL != AbsolutePath)
                                                     {
                                                         WriteErrorLog("SPReclassification", "List Item moved or renamed", "", false, false);
                                                         string LI = "";
@@ -596,7 +596,7 @@ namespace SharePointClassifier
                                                                 WHERE AbsolutePath = N'" + LC + "'");
                                                                 ExecuteCommand(sqlCommand);
                                                                 WriteErrorLog("SPReclassification", "List Item does not exist with the same name or id", "", false, false);
-                                                                logError(nProfileId, CentralAdminURL1, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Object could not be found", "Low");
+                                                                logError(nProfileId, centralAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Object could not be found", "Low");
                                                                 continue;
                                                             }
                                                         }
@@ -607,19 +607,19 @@ namespace SharePointClassifier
                                                             camlQuery.FolderServerRelativeUrl = LI;
                                                         string caml = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + SecurityElement.Escape(ListItemName) + "</Value></Eq></Where></Query></View>";
                                                         camlQuery.ViewXml = caml;
-                                                        var items1 = list.GetItems(camlQuery);
-                                                        clientCtx.Load(items1);
+                                                        var items = list.GetItems(camlQuery);
+                                                        clientCtx.Load(items);
                                                         clientCtx.ExecuteQuery();
 
-                                                        if (items1.Count > 0)
-                                                            li = items1.First();
+                                                        if (items.Count > 0)
+                                                            li = items.First();
                                                         else
                                                         {
                                                             string LC = AbsolutePath.Replace("'", "''");
                                                             string sqlCommand = string.Format(@"DELETE FROM [tblSharePointSensitiveData]
                                                                 WHERE AbsolutePath = N'" + LC + "'");
                                                             ExecuteCommand(sqlCommand);
-                                                            logError(nProfileId, CentralAdminURL1, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Object could not be found", "Low");
+                                                            logError(nProfileId, centralAdminURL, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Object could not be found", "Low");
                                                             continue;
                                                         }
                                                     }
@@ -649,7 +649,7 @@ namespace SharePointClassifier
                                                         string sqlCommand1 = string.Format(@"DELETE FROM [tblSharePointSensitiveData]
                                                                 WHERE AbsolutePath = N'" + LC + "'");
                                                         ExecuteCommand(sqlCommand1);
-                                                        logError(nProfileId, CentralAdminURL1, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Object could not be found", "Low");
+                                                        logError(nProfileId, centralAdminURL, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Object could not be found", "Low");
                                                         continue;
                                                     }
                                                     ListItemName = TargetListItemName;
@@ -661,18 +661,18 @@ namespace SharePointClassifier
                                                     File objFile = null;
                                                     string WebPartHTML = string.Empty;
                                                     string ListItemURL = string.Empty;
-                                                    bool IsClassified2 = true;
+                                                    bool isOnline = true;
                                                     if (profile.Dataset.Component == "SharePoint Online")
                                                     {
-                                                        IsClassified2 = true;
+                                                        isOnline = true;
                                                     }
                                                     else
                                                     {
-                                                        IsClassified2 = false;
+                                                        isOnline = false;
                                                     }
                                                     bool SendMail = true;
                                                     ModifyDetails modifyDetails = new ModifyDetails();
-                                                    string strComplianceLevelSerialized = string.Empty;
+                                                    string strLastModified = string.Empty;
                                                     bool IsClassifiedCompliance = true;
 
                                                     string WildCardString = "&?[]!-#*%";
@@ -750,7 +750,7 @@ namespace SharePointClassifier
                                                     }
                                                     List<string> ExcelRangeSuccessList = new List<string>();
                                                     List<string> ExcelRangeFailuerList = new List<string>();
-                                                    metaDataList = objSPClassification.ClassifyListItemMain(fAttribs, IsClassified2, profile, ref dataDiscovery, clientCtx, list, li, subweb, siteURL, SendMail, ref exportlocation, ref Fullpath, ref objFile, ref TargetListItemName, ref WebPartHTML, ref ListItemURL, ref strComplianceLevelSerialized, ref modifyDetails, ref IsClassifiedCompliance, ref ExcelRangeSuccessList, ref ExcelRangeFailuerList);
+                                                    metaDataList = objSPClassification.ClassifyListItemMain(fAttribs, isOnline, profile, ref dataDiscovery, clientCtx, list, li, subweb, siteURL, SendMail, ref exportlocation, ref Fullpath, ref objFile, ref TargetListItemName, ref WebPartHTML, ref ListItemURL, ref strLastModified, ref modifyDetails, ref IsClassifiedCompliance, ref ExcelRangeSuccessList, ref ExcelRangeFailuerList);
                                                     WriteErrorLog("SPReclassification", "tag created", "", false, false);
                                                     fAttribs.Clear();
                                                     if (metaDataList.Count != 0)
@@ -763,7 +763,7 @@ namespace SharePointClassifier
                                                             metaDataString = objTag.GetTagString(ExcelRangeFailuerList, true);
                                                             if (!string.IsNullOrEmpty(complianceTag) && !string.IsNullOrEmpty(complianceTagString))
                                                             {
-                                                                if (objTag.TagObject(IsClassified2, profile, clientCtx, list, li, TargetListItemName, WebPartHTML, subweb, siteURL, complianceTag, strComplianceLevelSerialized, modifyDetails, SendMail, complianceTagString) == true)
+                                                                if (objTag.TagObject(isOnline, profile, clientCtx, list, li, TargetListItemName, WebPartHTML, subweb, siteURL, complianceTag, strLastModified, modifyDetails, SendMail, complianceTagString) == true)
                                                                 {
                                                                     SuccessDataTable resultRow = new SuccessDataTable();
                                                                     string fullUrl = string.Empty;
@@ -778,7 +778,7 @@ namespace SharePointClassifier
                                                                     resultRow.DataOwner = "NA";
                                                                     resultRow.Confidence = "Low";
                                                                     resultRow.ProfileId = profile.ProfileID;
-                                                                    resultRow.LastModifiedTime = strComplianceLevelSerialized;
+                                                                    resultRow.LastModifiedTime = strLastModified;
                                                                     resultRow.AbsolutePath = fullUrl;
                                                                     resultRow.ListItemName = TargetListItemName;
                                                                     resultRow.ListItemId = li.Id;
@@ -793,7 +793,7 @@ namespace SharePointClassifier
                                                                 }
                                                                 else
                                                                 {
-                                                                    logError(nProfileId, CentralAdminURL1, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Object could not be accessed", "Low");
+                                                                    logError(nProfileId, centralAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Object could not be accessed", "Low");
                                                                     continue;
                                                                 }
                                                             }
@@ -826,7 +826,7 @@ namespace SharePointClassifier
                                                 }
                                                 else
                                                 {
-                                                    logError(nProfileId, CentralAdminURL1, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Cannot retrieve list item", "Low");
+                                                    logError(nProfileId, centralAdminURL, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Cannot retrieve list item", "Low");
                                                 }
                                             }
                                             catch (Exception ex)
@@ -839,7 +839,7 @@ namespace SharePointClassifier
                                                                 WHERE AbsolutePath = N'" + LC + "'");
                                                     ExecuteCommand(sqlCommand);
                                                 }
-                                                logError(nProfileId, CentralAdminURL1, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Object could not be found", "Low");
+                                                logError(nProfileId, centralAdminURL, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: Object could not be found", "Low");
                                                 continue;
                                             }
                                         }
@@ -863,7 +863,7 @@ namespace SharePointClassifier
                                     int ListItemId = singlepathlist.ElementAt(i).ElementAt(0).ListItemId;
                                     string AbsolutePath = singlepathlist.ElementAt(i).ElementAt(0).AbsolutePath;
                                     string ListItemName = singlepathlist.ElementAt(i).ElementAt(0).ListItemName;
-                                    logError(nProfileId, CentralAdminURL1, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: No matching profile found", "Low");
+                                    logError(nProfileId, centralAdminURL, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: No matching profile found", "Low");
                                 }
 
                             }
@@ -880,11 +880,11 @@ namespace SharePointClassifier
                                 string ListItemName = singlepathlist.ElementAt(i).ElementAt(0).ListItemName;
                                 if (ex.Message.Contains("Cannot contact site") || ex.Message.Contains("The remote server returned an error"))
                                 {
-                                    logError(nProfileId, CentralAdminURL1, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: could not contact the specified site", "Low");
+                                    logError(nProfileId, centralAdminURL, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: could not contact the specified site", "Low");
                                 }
                                 else
                                 {
-                                    logError(nProfileId, CentralAdminURL1, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: " + ex.Message, "Low");
+                                    logError(nProfileId, centralAdminURL, "RCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not reclassify: " + ex.Message, "Low");
                                 }
                             }
                         }
@@ -916,7 +916,7 @@ namespace SharePointClassifier
 
                         WriteErrorLog("SPDeclassification", "Site Collection URL: " + siteURL, "", false, false);
                         WriteErrorLog("SPDeclassification", "Objects under the above Site Collection: " + site.Count().ToString(), "", false, false);
-                        string centalAdminURL = pSPDeclassificationDetail.FirstOrDefault().CentralAdminURL;
+                        string centralAdminURL = pSPDeclassificationDetail.FirstOrDefault().CentralAdminURL;
                         string profileid = pSPDeclassificationDetail.FirstOrDefault().ProfileId;
                         int nProfileId = int.Parse(profileid);
                         bool SiteCollectionSelected = false;
@@ -946,9 +946,9 @@ namespace SharePointClassifier
                             m_ObjProfile_M = profile;
                             if (profile != null)
                             {
-                                var sheepSharefolders = profile.Dataset.Sharefolders;
-                                var mathingSharefolders = sheepSharefolders.Where(x => x.FolderPath.Equals(siteURL)).Where(y => y.SiteCollectionSelected == 1);
-                                if (mathingSharefolders.Count() != 0)
+                                var sharefolders = profile.Dataset.Sharefolders;
+                                var matchingSharefolders = sharefolders.Where(x => x.FolderPath.Equals(siteURL)).Where(y => y.SiteCollectionSelected == 1);
+                                if (matchingSharefolders.Count() != 0)
                                 {
                                     SiteCollectionSelected = true;
                                     WriteErrorLog("SPDeclassification", "Profile found with site collection selected in it", "", false, false);
@@ -964,9 +964,9 @@ namespace SharePointClassifier
                                     {
                                         break;
                                     }
-                                    foreach (var singpleprofile in existingprofile.Dataset.Sharefolders)
+                                    foreach (var sharefolder in existingprofile.Dataset.Sharefolders)
                                     {
-                                        if (singpleprofile.FolderPath == siteURL && singpleprofile.SiteCollectionSelected == 1)
+                                        if (sharefolder.FolderPath == siteURL && sharefolder.SiteCollectionSelected == 1)
                                         {
                                             profile = existingprofile;
                                             if (m_ObjProfile_M == null)
@@ -985,10 +985,10 @@ namespace SharePointClassifier
                                 WriteErrorLog("SPDeclassification", "Profile matched", "", false, false);
                                 string strUsername = profile.Dataset.Username;
                                 string strPwd = "";
-                                bool IsClassified1 = true;
+                                bool isOnline = true;
                                 if (profile.Dataset.Component == "SharePoint OnPremise")
                                 {
-                                    IsClassified1 = false;
+                                    isOnline = false;
                                 }
                                 try
                                 {
@@ -1013,14 +1013,14 @@ namespace SharePointClassifier
                                 credentials.Password = strPwd;
                                 string errormessage = "";
                                 ClientContext clientCtx = new ClientContext(siteURL);
-                                objValidateCentralAdmin.ValidateCredentialsAndGet(ref clientCtx, IsClassified1, siteURL, strUsername, strPwd, "", ref errormessage);
-                                Site SiteColection = clientCtx.Site;
+                                objValidateCentralAdmin.ValidateCredentialsAndGet(ref clientCtx, isOnline, siteURL, strUsername, strPwd, "", ref errormessage);
+                                Site siteCollection = clientCtx.Site;
 
-                                Microsoft.SharePoint.Client.Web rootWeb = SiteColection.RootWeb;
-                                clientCtx.Load(SiteColection);
+                                Microsoft.SharePoint.Client.Web rootWeb = siteCollection.RootWeb;
+                                clientCtx.Load(siteCollection);
                                 clientCtx.Load(rootWeb);
-                                WebCollection webcol1 = rootWeb.Webs;
-                                clientCtx.Load(webcol1);
+                                WebCollection webs = rootWeb.Webs;
+                                clientCtx.Load(webs);
                                 clientCtx.ExecuteQuery();
                                 WriteErrorLog("SPDeclassification", "Context created with credentials", "", false, false);
                                 var singlepathlist = SPlist.ToList().GroupBy(x => x.AbsolutePath);
@@ -1035,7 +1035,7 @@ namespace SharePointClassifier
 
                                     try
                                     {
-                                        Microsoft.SharePoint.Client.Web subweb = SiteColection.OpenWeb(DecodeUriRef(WebURL));
+                                        Microsoft.SharePoint.Client.Web subweb = siteCollection.OpenWeb(DecodeUriRef(WebURL));
                                         clientCtx.Load(subweb);
                                         clientCtx.ExecuteQuery();
                                         string strWebURL = subweb.ServerRelativeUrl;
@@ -1078,7 +1078,7 @@ namespace SharePointClassifier
                                                         string sqlCommand1 = string.Format(@"DELETE FROM [tblSharePointSensitiveData]
                                                                 WHERE AbsolutePath = N'" + LC1 + "'");
                                                         ExecuteCommand(sqlCommand1);
-                                                        logError(nProfileId, centalAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: Object could not be found", "Low");
+                                                        logError(nProfileId, centralAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: Object could not be found", "Low");
                                                         continue;
                                                     }
                                                 }
@@ -1089,11 +1089,11 @@ namespace SharePointClassifier
                                                     camlQuery.FolderServerRelativeUrl = LI;
                                                 string caml = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + SecurityElement.Escape(ListItemName) + "</Value></Eq></Where></Query></View>";
                                                 camlQuery.ViewXml = caml;
-                                                var items1 = list.GetItems(camlQuery);
-                                                clientCtx.Load(items1);
+                                                var items = list.GetItems(camlQuery);
+                                                clientCtx.Load(items);
                                                 clientCtx.ExecuteQuery();
-                                                if (items1.Count > 0)
-                                                    li = items1.First();
+                                                if (items.Count > 0)
+                                                    li = items.First();
                                                 else
                                                 {
                                                     WriteErrorLog("SPDeclassification", "List Item does not exist with same ID or name", "", false, false);
@@ -1101,7 +1101,7 @@ namespace SharePointClassifier
                                                     string sqlCommand = string.Format(@"DELETE FROM [tblSharePointSensitiveData]
                                                                 WHERE AbsolutePath = N'" + LC + "'");
                                                     ExecuteCommand(sqlCommand);
-                                                    logError(nProfileId, centalAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: Object could not be found", "Low");
+                                                    logError(nProfileId, centralAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: Object could not be found", "Low");
                                                     continue;
                                                 }
 
@@ -1115,16 +1115,16 @@ namespace SharePointClassifier
                                             SharePointClassification hp = new SharePointClassification();
                                             try
                                             {
-                                                string URL1 = li.FieldValues["FileRef"].ToString();
-                                                string exact2 = hp.GetExactSite(AbsolutePath);
-                                                string URL2 = exact2 + URL1;
-                                                if (URL2.Contains("_.") && !AbsolutePath.Contains("_."))
+                                                string fileRef = li.FieldValues["FileRef"].ToString();
+                                                string exactSite = hp.GetExactSite(AbsolutePath);
+                                                string itemURL = exactSite + fileRef;
+                                                if (itemURL.Contains("_.") && !AbsolutePath.Contains("_."))
                                                 {
                                                     string LiName = li.FieldValues["FileLeafRef"].ToString();
                                                     string LiFixName = li.FieldValues["Title"].ToString();
-                                                    URL2 = URL2.Replace(LiName, LiFixName);
+                                                    itemURL = itemURL.Replace(LiName, LiFixName);
                                                 }
-                                                if (URL2 != AbsolutePath)
+                                                if (itemURL != AbsolutePath)
                                                 {
                                                     WriteErrorLog("SPDeclassification", "List Item may have been moved or renamed", "", false, false);
                                                     string LI = "";
@@ -1150,7 +1150,7 @@ namespace SharePointClassifier
                                                             string sqlCommand = string.Format(@"DELETE FROM [tblSharePointSensitiveData]
                                                                 WHERE AbsolutePath = N'" + LC + "'");
                                                             ExecuteCommand(sqlCommand);
-                                                            logError(nProfileId, centalAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: Object could not be found", "Low");
+                                                            logError(nProfileId, centralAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: Object could not be found", "Low");
                                                             continue;
                                                         }
                                                     }
@@ -1161,12 +1161,12 @@ namespace SharePointClassifier
                                                         camlQuery.FolderServerRelativeUrl = LI;
                                                     string caml = "<View><Query><Where><Eq><FieldRef Name='FileLeafRef' /><Value Type='Text'>" + SecurityElement.Escape(ListItemName) + "</Value></Eq></Where></Query></View>";
                                                     camlQuery.ViewXml = caml;
-                                                    var items1 = list.GetItems(camlQuery);
-                                                    clientCtx.Load(items1);
+                                                    var items = list.GetItems(camlQuery);
+                                                    clientCtx.Load(items);
                                                     clientCtx.ExecuteQuery();
 
-                                                    if (items1.Count > 0)
-                                                        li = items1.First();
+                                                    if (items.Count > 0)
+                                                        li = items.First();
                                                     else
                                                     {
                                                         WriteErrorLog("SPDeclassification", "List Item does not exist with same ID or name", "", false, false);
@@ -1174,7 +1174,7 @@ namespace SharePointClassifier
                                                         string sqlCommand = string.Format(@"DELETE FROM [tblSharePointSensitiveData]
                                                                 WHERE AbsolutePath = N'" + LC + "'");
                                                         ExecuteCommand(sqlCommand);
-                                                        logError(nProfileId, centalAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: Object could not be found", "Low");
+                                                        logError(nProfileId, centralAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: Object could not be found", "Low");
                                                         continue;
                                                     }
                                                 }
@@ -1205,7 +1205,7 @@ namespace SharePointClassifier
                                                     string sqlCommand = string.Format(@"DELETE FROM [tblSharePointSensitiveData]
                                                                 WHERE AbsolutePath = N'" + LC + "'");
                                                     ExecuteCommand(sqlCommand);
-                                                    logError(nProfileId, centalAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: Object could not be found", "Low");
+                                                    logError(nProfileId, centralAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: Object could not be found", "Low");
                                                     continue;
                                                 }
                                                 ListItemName = TargetListItemName;
@@ -1251,7 +1251,7 @@ namespace SharePointClassifier
                                                         ExecuteCommand(sqlCommand);
                                                         continue;
                                                     }
-                                                    long val1 = 0;
+                                                    long timesTagged = 0;
                                                     string LSTag3 = string.Empty;
                                                     if (!string.IsNullOrEmpty(li["LSTag3"].ToString()))
                                                     {
@@ -1260,11 +1260,11 @@ namespace SharePointClassifier
                                                         LSTag3 = objTag.GetTagsFromSP(LSTag3);
                                                         try
                                                         {
-                                                            val1 = (long)Convert.ToDouble(LSTag3);
+                                                            timesTagged = (long)Convert.ToDouble(LSTag3);
                                                         }
                                                         catch (Exception ex)
                                                         {
-                                                            val1 = 0;
+                                                            timesTagged = 0;
                                                         }
 
                                                     }
@@ -1301,35 +1301,35 @@ namespace SharePointClassifier
 
                                                         patternsspddc = listOfPatternSets.PatternsSP.ToList();
 
-                                                        foreach (var val9 in listOfPatternSets.PatternsSP.ToList())
+                                                        foreach (var pattern in listOfPatternSets.PatternsSP.ToList())
                                                         {
-                                                            if (contentTypes.Contains(val9.Name))
+                                                            if (contentTypes.Contains(pattern.Name))
                                                             {
-                                                                patternsspddc.Remove(val9);
+                                                                patternsspddc.Remove(pattern);
                                                             }
                                                         }
 
                                                     }
 
                                                     long riskLevelResultantValue = 0;
-                                                    long monetoryValueResultantValue = 0;
+                                                    long monetaryValueResultantValue = 0;
                                                     long tempCount = 0;
                                                     string PolicyNameString = "";
                                                     PatternElement patternElement = new PatternElement();
-                                                    foreach (var box in patternsspddc)
+                                                    foreach (var pattern in patternsspddc)
                                                     {
-                                                        if (!string.IsNullOrEmpty(box.Name))
+                                                        if (!string.IsNullOrEmpty(pattern.Name))
                                                         {
-                                                            patternElement.RiskLevel = box.RiskLevel;
-                                                            patternElement.Confidence = box.Confidence;
-                                                            patternElement.count = box.Count;
-                                                            patternElement.Monetary = box.Monetary;
-                                                            if (!patterns.ContainsKey(box.Name))
+                                                            patternElement.RiskLevel = pattern.RiskLevel;
+                                                            patternElement.Confidence = pattern.Confidence;
+                                                            patternElement.count = pattern.Count;
+                                                            patternElement.Monetary = pattern.Monetary;
+                                                            if (!patterns.ContainsKey(pattern.Name))
                                                             {
-                                                                patterns.Add(box.Name, patternElement);
-                                                                PolicyNameString += " ; " + box.Name;
+                                                                patterns.Add(pattern.Name, patternElement);
+                                                                PolicyNameString += " ; " + pattern.Name;
                                                                 riskLevelResultantValue = riskLevelResultantValue + (patternElement.RiskLevel * patternElement.count);
-                                                                monetoryValueResultantValue = monetoryValueResultantValue + (patternElement.Monetary * patternElement.count);
+                                                                monetaryValueResultantValue = monetaryValueResultantValue + (patternElement.Monetary * patternElement.count);
                                                                 tempCount = tempCount + patternElement.count;
                                                             }
                                                         }
@@ -1339,7 +1339,7 @@ namespace SharePointClassifier
                                                         newclasstag = objTag.GetSerializeString(patterns, false);
                                                     }
                                                     string complianceLevelList = string.Empty;
-                                                    string complianceLevelList1 = string.Empty;
+                                                    string complianceNames = string.Empty;
                                                     foreach (Template templ in profile.Templates.TemplateList)
                                                     {
                                                         foreach (Tag tag in templ.Tags.TagList)
@@ -1348,11 +1348,11 @@ namespace SharePointClassifier
                                                             {
                                                                 if (patterns.ContainsKey(cp.Name))
                                                                 {
-                                                                    string FulleComplainceString = "<t>" + templ.Name + "</t>";
-                                                                    if (!complianceLevelList.Contains(FulleComplainceString))
+                                                                    string templateElement = "<t>" + templ.Name + "</t>";
+                                                                    if (!complianceLevelList.Contains(templateElement))
                                                                     {
-                                                                        complianceLevelList += FulleComplainceString;
-                                                                        complianceLevelList1 = complianceLevelList1 + ";" + templ.Name;
+                                                                        complianceLevelList += templateElement;
+                                                                        complianceNames = complianceNames + ";" + templ.Name;
                                                                     }
                                                                 }
                                                             }
@@ -1360,7 +1360,7 @@ namespace SharePointClassifier
                                                     }
                                                     complianceLevelList = "<cps>" + complianceLevelList + "</cps>";
 
-                                                    string riskString = "<rlt>" + riskLevelResultantValue.ToString() + "</rlt><mvt>" + monetoryValueResultantValue.ToString() + "</mvt><count>" + tempCount.ToString() + "</count>";
+                                                    string riskString = "<rlt>" + riskLevelResultantValue.ToString() + "</rlt><mvt>" + monetaryValueResultantValue.ToString() + "</mvt><count>" + tempCount.ToString() + "</count>";
                                                     complianceLevelList = complianceLevelList + riskString;
                                                     complianceLevelList = "<crm>" + complianceLevelList + "</crm>";
                                                     newcomplianceTag = complianceLevelList;
@@ -1370,9 +1370,8 @@ namespace SharePointClassifier
                                                     li["LSTag1"] = objTag.GetSPTag(newclasstag);
                                                     li["LSTag4"] = String.Empty;
                                                     li["LSTag4"] = objTag.GetSPTag(newcomplianceTag);
-                                                    val1 = val1 + 1;
-                                                    string val2 = val1.ToString();
-                                                    li["LSTag3"] = objTag.GetSPTag(val2);
+                                                    timesTagged = timesTagged + 1;
+                                                    li["LSTag3"] = objTag.GetSPTag(timesTagged.ToString());
                                                     if (profile.Dataset.Component == "SharePoint Online")
                                                     {
                                                         li.SystemUpdate();
@@ -1391,9 +1390,9 @@ namespace SharePointClassifier
                                                     string LC1 = AbsolutePath.Replace("'", "''");
                                                     char[] specialChars = new char[] { ';', ' ' };
                                                     PolicyNameString = PolicyNameString.TrimStart(specialChars);
-                                                    complianceLevelList1 = complianceLevelList1.TrimStart(specialChars);
+                                                    complianceNames = complianceNames.TrimStart(specialChars);
                                                     string sqlCommand1 = "";
-                                                    if(PolicyNameString == "" && riskLevelResultantValue == 0 && monetoryValueResultantValue == 0 && tempCount == 0)
+                                                    if(PolicyNameString == "" && riskLevelResultantValue == 0 && monetaryValueResultantValue == 0 && tempCount == 0)
                                                     {
                                                         sqlCommand1 = string.Format(@"DELETE FROM [tblSharePointSensitiveData]
                                                                 WHERE AbsolutePath = N'" + LC1 + "'");
@@ -1401,7 +1400,7 @@ namespace SharePointClassifier
                                                     else
                                                     {
                                                         sqlCommand1 = "UPDATE tblSharePointSensitiveData SET ClassificationType = N'" + PolicyNameString.Replace("'", "''") + "', RiskLevel = " + riskLevelResultantValue +
-                                                                             ", MonetaryValue = " + monetoryValueResultantValue + " ,Count =  " + tempCount + " ,Compliance = N'" + complianceLevelList1.Replace("'", "''") + "' Where AbsolutePath = N'" + LC1 + "'";
+                                                                             ", MonetaryValue = " + monetaryValueResultantValue + " ,Count =  " + tempCount + " ,Compliance = N'" + complianceNames.Replace("'", "''") + "' Where AbsolutePath = N'" + LC1 + "'";
                                                     }
                                                     ExecuteCommand(sqlCommand1);
                                                     WriteErrorLog("SPDeclassification", "classification type rows deleted from DB", "", false, false);
@@ -1421,7 +1420,7 @@ namespace SharePointClassifier
                                         else
                                         {
                                             WriteErrorLog("SPDeclassification", "Error: Cannot retrieve List Item", "", false, false);
-                                            logError(nProfileId, centalAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: cannot retrieve List Item", "Low");
+                                            logError(nProfileId, centralAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: cannot retrieve List Item", "Low");
                                         }
                                     }
                                     catch (Exception ex)
@@ -1434,7 +1433,7 @@ namespace SharePointClassifier
                                                                 WHERE AbsolutePath = N'" + LC + "'");
                                             ExecuteCommand(sqlCommand);
                                         }
-                                        logError(nProfileId, centalAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: " + ex.Message, "Low");
+                                        logError(nProfileId, centralAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: " + ex.Message, "Low");
                                     }
                                 }
 
@@ -1451,7 +1450,7 @@ namespace SharePointClassifier
                                     int ListItemId = singlepathlist.ElementAt(i).ElementAt(0).ListItemId;
                                     string AbsolutePath = singlepathlist.ElementAt(i).ElementAt(0).AbsolutePath;
                                     string ListItemName = singlepathlist.ElementAt(i).ElementAt(0).ListItemName;
-                                    logError(nProfileId, centalAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: No matching profile found.", "Low");
+                                    logError(nProfileId, centralAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: No matching profile found.", "Low");
                                 }
                             }
                         }
@@ -1467,11 +1466,11 @@ namespace SharePointClassifier
                                 string ListItemName = singlepathlist.ElementAt(i).ElementAt(0).ListItemName;
                                 if (ex.Message.Contains("Cannot contact site") || ex.Message.Contains("The remote server returned an error"))
                                 {
-                                    logError(nProfileId, centalAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: could not contact the specified site", "Low");
+                                    logError(nProfileId, centralAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: could not contact the specified site", "Low");
                                 }
                                 else
                                 {
-                                    logError(nProfileId, centalAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: " + ex.Message, "Low");
+                                    logError(nProfileId, centralAdminURL, "DCSP", AbsolutePath, ListItemName, ListItemId, siteURL, WebURL, ListName, "", "", "Could not declassify: " + ex.Message, "Low");
                                 }
                             }
                         }

@@ -44,7 +44,7 @@ namespace SharePointClassifier
         public List<string> ClassifyListItemMain(List<string> fAttribs, bool IsOnline, XMLManager.Profile profile, ref DataDiscovery dataDiscovery,
             ClientContext clientCtx, List list, ListItem li, Web subweb, string siteURL, bool SendMail, ref string exportlocation, ref string Fullpath,
             ref Microsoft.SharePoint.Client.File objFile, ref string TargetListItemName, ref string WebPartHTML, ref string ListItemURL,
-            ref string strComplianceLevelSerialized, ref ModifyDetails modifyDetails, ref bool IsClassifiedCompliance,
+            ref string strLastModified, ref ModifyDetails modifyDetails, ref bool IsClassifiedCompliance,
             ref List<string> ExcelRangeSuccessList, ref List<string> ExcelRangeFailuerList)
         {
             List<string> findings = new List<string>();
@@ -53,7 +53,7 @@ namespace SharePointClassifier
                 ListItemURL = li.FieldValues["FileRef"].ToString();
                 modifyDetails.ByTime = (DateTime)li["Modified"];
                 modifyDetails.ByName = (FieldUserValue)li["Editor"];
-                strComplianceLevelSerialized = modifyDetails.ByTime.ToString("yyyy-MM-dd HH:mm:ss");
+                strLastModified = modifyDetails.ByTime.ToString("yyyy-MM-dd HH:mm:ss");
                 StringBuilder text = new StringBuilder();
                 using (StreamReader reader = new StreamReader(Microsoft.SharePoint.Client.File.OpenBinaryDirect(clientCtx, ListItemURL).Stream))
                 {
