@@ -151,11 +151,11 @@ namespace SharePointClassifier
 
             try
             {
-                string[] nn = Directory.GetDirectories(m_ClassifiedDataPath);
+                string[] profileFolders = Directory.GetDirectories(m_ClassifiedDataPath);
 
-                for (int i = 0; i < nn.Count(); i++)
+                for (int i = 0; i < profileFolders.Count(); i++)
                 {
-                    EnumerateResidueDumps(nn[i]);
+                    EnumerateResidueDumps(profileFolders[i]);
                 }
 
                 if (ProfileFileInfoPath == "")
@@ -206,10 +206,10 @@ namespace SharePointClassifier
                 WriteErrorLog("Enter in  : bgWorkerSqlHelper_DoWork_ForMultipleDB ");
                 while (m_bIsThreadRunning)
                 {
-                    string[] nn = Directory.GetDirectories(m_ClassifiedDataPath);
-                    for (int i = 0; i < nn.Count(); i++)
+                    string[] profileFolders = Directory.GetDirectories(m_ClassifiedDataPath);
+                    for (int i = 0; i < profileFolders.Count(); i++)
                     {
-                        EnumerateResidueDumps(nn[i]);
+                        EnumerateResidueDumps(profileFolders[i]);
 
                         if (m_DBInfo == null || m_DBInfo.ServerName == null)
                         {
@@ -223,7 +223,7 @@ namespace SharePointClassifier
                             }
                             m_ProfilePath = m_DllFolderPath + @"\Profiles";
                         }
-                        DirectoryInfo dirInfo = new DirectoryInfo(nn[i]);
+                        DirectoryInfo dirInfo = new DirectoryInfo(profileFolders[i]);
 
                         if (!m_ProfilePath.EndsWith("Profiles"))
                         {
@@ -349,20 +349,20 @@ namespace SharePointClassifier
             return ObjDBConnection;
         }
 
-        public string GetXMTag(string str1, string xmlString, string str2)
+        public string GetXMTag(string startTag, string xmlString, string endTag)
         {
-            string xmlType = string.Empty;
+            string value = string.Empty;
             try
             {
-                var startIndex = xmlString.IndexOf(str1) + str1.Length;
-                var endIndex = xmlString.LastIndexOf(str2);
-                xmlType = xmlString.Substring(startIndex, endIndex - startIndex);
+                var startIndex = xmlString.IndexOf(startTag) + startTag.Length;
+                var endIndex = xmlString.LastIndexOf(endTag);
+                value = xmlString.Substring(startIndex, endIndex - startIndex);
 
             }
             catch (Exception ex)
             {
             }
-            return xmlType;
+            return value;
         }
         private void ReadSuccessDumpSPData_forMultipleDB(DirectoryInfo spInfo)
         {
@@ -411,7 +411,7 @@ namespace SharePointClassifier
                 if (!string.IsNullOrEmpty(ObjSP_fileInfo.strfilepath))
                 {
                     WriteErrorLog("InsertSuccessSPDataToSQL");
-                    string Sqlquery_all = string.Empty;
+                    string cacheFilePath = string.Empty;
                     string Profilename = string.Empty;
                     int SqlcommandExecutionCount = 0;
                     string strcountSql = string.Empty;
@@ -439,7 +439,7 @@ namespace SharePointClassifier
                         lock (_insertSPQueryWaitingList.Value)
                         {
                             ObjSP_fileInfo = _insertSPQueryWaitingList.Value.Dequeue();
-                            Sqlquery_all = ObjSP_fileInfo.strfilepath;
+                            cacheFilePath = ObjSP_fileInfo.strfilepath;
                             Profilename = ObjSP_fileInfo.strprofilename;
                         }
 
@@ -477,7 +477,7 @@ namespace SharePointClassifier
                                 string strSharePointServer = string.Empty;
                                 try
                                 {
-                                    sqlComm.CommandText = GetQuery(Sqlquery_all, sqlComm, ref strSharePointServer);
+                                    sqlComm.CommandText = GetQuery(cacheFilePath, sqlComm, ref strSharePointServer);
                                     DumpQueryLog(sqlComm.CommandText);
                                     if (!string.IsNullOrEmpty(strSharePointServer))
                                     {
@@ -511,12 +511,12 @@ namespace SharePointClassifier
 
                                 sqlComm.Dispose();
                                 //Delete the File after processing
-                                if (File.Exists(Sqlquery_all))
+                                if (File.Exists(cacheFilePath))
                                 {
                                     if (bIsServerInserted)
                                     {
-                                        File.Delete(Sqlquery_all);
-                                        WriteErrorLog("Processed File Name : " + Sqlquery_all);
+                                        File.Delete(cacheFilePath);
+                                        WriteErrorLog("Processed File Name : " + cacheFilePath);
                                     }
                                 }
                                 GC.Collect();
@@ -594,11 +594,11 @@ namespace SharePointClassifier
                 foreach (var obj_DumpFiles in map_SPFailedFilePathList)
                 {
                     m_SPFailedFilePath = obj_DumpFiles.Value;
-                    var split = Directory.EnumerateFiles(obj_DumpFiles.Value);
+                    var files = Directory.EnumerateFiles(obj_DumpFiles.Value);
                     WriteErrorLog("ReadFailedDumpSPData_forMultipleDB");
                     lock (Locker_Failed)
                     {
-                        foreach (string file in split)
+                        foreach (string file in files)
                         {
                             try
                             {
@@ -779,7 +779,7 @@ namespace SharePointClassifier
             return bIsReturn;
         }
 
-        private void InsertSPFailedDataInTable(DateTime _When, string MailPath, string ClassificationType,
+        private void InsertSPFailedDataInTable(DateTime ProfileId, string CentralAdminURL, string ClassifierType,
             string AgentServer, string AbsolutePath, DateTime ListItemName, string ListItemId,
             string SiteCollectionURL, string WebURL, string ListName, int ObjectType, string ObjectName, DateTime ErrorTime,
             string ReservedStr1, string ErrorMessage, int ReservedInt1, int ReservedInt2, DateTime ReservedDateTime)
@@ -787,9 +787,9 @@ namespace SharePointClassifier
             try
             {
                 DataRow dr = m_SPFailedDataTable.NewRow();
-                dr["ProfileId"] = _When;
-                dr["CentralAdminURL"] = MailPath;
-                dr["ClassifierType"] = ClassificationType;
+                dr["ProfileId"] = ProfileId;
+                dr["CentralAdminURL"] = CentralAdminURL;
+                dr["ClassifierType"] = ClassifierType;
                 dr["AgentServer"] = AgentServer;
                 dr["AbsolutePath"] = AbsolutePath;
                 dr["ListItemName"] = ListItemName;
@@ -961,7 +961,7 @@ namespace SharePointClassifier
             {
                 WriteErrorLog("InsertSuccessSPDataToSQL");
                 ReadDBInfo();
-                string Sqlquery_all = string.Empty;
+                string cacheFilePath = string.Empty;
                 if (m_OldDBName != m_DBInfo.DatabaseName)
                 {
                     m_OldDBName = m_DBInfo.DatabaseName;
@@ -1006,16 +1006,16 @@ namespace SharePointClassifier
                             }
                             if (sqlConn.State != ConnectionState.Open)
                                 sqlConn.Open();
-                            Sqlquery_all = string.Empty;
+                            cacheFilePath = string.Empty;
                             lock (_insertQueryWaitingList.Value)
                             {
-                                Sqlquery_all = _insertQueryWaitingList.Value.Dequeue();
+                                cacheFilePath = _insertQueryWaitingList.Value.Dequeue();
                             }
 
                             string strSharePointServer = string.Empty;
                             try
                             {
-                                sqlComm.CommandText = GetQuery(Sqlquery_all, sqlComm, ref strSharePointServer);
+                                sqlComm.CommandText = GetQuery(cacheFilePath, sqlComm, ref strSharePointServer);
                                 DumpQueryLog(sqlComm.CommandText);
                                 if (!string.IsNullOrEmpty(strSharePointServer))
                                 {
@@ -1048,12 +1048,12 @@ namespace SharePointClassifier
                             }
                             sqlComm.Dispose();
                             //Delete the File after processing
-                            if (File.Exists(Sqlquery_all))
+                            if (File.Exists(cacheFilePath))
                             {
                                 if (bIsServerInserted)
                                 {
-                                    File.Delete(Sqlquery_all);
-                                    WriteErrorLog("Processed File Name : " + Sqlquery_all);
+                                    File.Delete(cacheFilePath);
+                                    WriteErrorLog("Processed File Name : " + cacheFilePath);
                                 }
                             }
                             GC.Collect();
@@ -1104,14 +1104,14 @@ namespace SharePointClassifier
         {
             try
             {
-                var SuccessFilePath = spInfo.FullName + @"\Failed\";
-                m_SPFailedFilePath = SuccessFilePath;
+                var FailedFilePath = spInfo.FullName + @"\Failed\";
+                m_SPFailedFilePath = FailedFilePath;
                 var ProfileName = spInfo.Name;
-                var split = Directory.EnumerateFiles(SuccessFilePath);
+                var files = Directory.EnumerateFiles(FailedFilePath);
                 WriteErrorLog("ReadFailedDumpSPData");
                 lock (Locker_Failed)
                 {
-                    foreach (string file in split)
+                    foreach (string file in files)
                     {
                         try
                         {
@@ -1195,15 +1195,15 @@ namespace SharePointClassifier
                     int i = 0;
                     if (m_SPFailedDataTable.Rows.Count > 0)
                     {
-                        string sb = string.Empty;
+                        string records = string.Empty;
                         foreach (DataRow dr in m_SPFailedDataTable.Rows)
                         {
 
                             i++;
 
-                            int _When = (int)dr["ProfileId"];
-                            string MailPath = dr["CentralAdminURL"].ToString();
-                            string ClassificationType = dr["ClassifierType"].ToString();
+                            int ProfileId = (int)dr["ProfileId"];
+                            string CentralAdminURL = dr["CentralAdminURL"].ToString();
+                            string ClassifierType = dr["ClassifierType"].ToString();
                             string AgentServer = dr["AgentServer"].ToString();
                             string AbsolutePath = dr["AbsolutePath"].ToString();
                             string ListItemName = dr["ListItemName"].ToString();
@@ -1216,18 +1216,18 @@ namespace SharePointClassifier
                             string ErrorMessage = dr["ErrorMessage"].ToString();
                             string ErrorTime = dr["ErrorTime"].ToString();
                             string Criticality = dr["Criticality"].ToString();
-                            string myString = string.Format(@"<pfs><pi>{0}</pi><ct>{1}</ct><as>{2}</as><ap>{3}</ap><lin>{4}</lin><lii>{5}</lii><scu>{6}</scu><wu>{7}</wu><ln>{8}</ln><obt>{9}</obt><obn>{10}</obn><em>{11}</em><et>{12}</et><cri>{13}</cri><srv>{14}</srv></pfs>", _When, ClassificationType, AgentServer, AbsolutePath, ListItemName, ListItemId, SiteCollectionURL, WebURL, ListName, ObjectType, ObjectName, ErrorMessage, ErrorTime, Criticality, MailPath);
-                            sb += myString;
+                            string record = string.Format(@"<pfs><pi>{0}</pi><ct>{1}</ct><as>{2}</as><ap>{3}</ap><lin>{4}</lin><lii>{5}</lii><scu>{6}</scu><wu>{7}</wu><ln>{8}</ln><obt>{9}</obt><obn>{10}</obn><em>{11}</em><et>{12}</et><cri>{13}</cri><srv>{14}</srv></pfs>", ProfileId, ClassifierType, AgentServer, AbsolutePath, ListItemName, ListItemId, SiteCollectionURL, WebURL, ListName, ObjectType, ObjectName, ErrorMessage, ErrorTime, Criticality, CentralAdminURL);
+                            records += record;
                             if (i > 100)
                             {
-                                File.AppendAllText(m_SPFailedFilePath + "\\" + System.DateTime.Now.Ticks.ToString() + ".txt", sb);
-                                sb = string.Empty;
+                                File.AppendAllText(m_SPFailedFilePath + "\\" + System.DateTime.Now.Ticks.ToString() + ".txt", records);
+                                records = string.Empty;
                                 i = 0;
                             }
                         }
-                        if (!string.IsNullOrEmpty(sb))
+                        if (!string.IsNullOrEmpty(records))
                         {
-                            File.AppendAllText(m_SPFailedFilePath + "\\" + System.DateTime.Now.Ticks.ToString() + ".txt", sb);
+                            File.AppendAllText(m_SPFailedFilePath + "\\" + System.DateTime.Now.Ticks.ToString() + ".txt", records);
                         }
                         m_SPFailedDataTable.Clear();
                     }
@@ -1763,17 +1763,17 @@ namespace SharePointClassifier
         {
             try
             {
-                string OFStateFilePath = string.Empty;
+                string logSwitchPath = string.Empty;
                 string exepath = ExecutionPath;
-                OFStateFilePath = exepath.TrimEnd('\\') + "\\AddSPDBLog";
-                if (Directory.Exists(OFStateFilePath))
+                logSwitchPath = exepath.TrimEnd('\\') + "\\AddSPDBLog";
+                if (Directory.Exists(logSwitchPath))
                 {
                     File.AppendAllText(m_LogFolderpath + "\\SharePoint_SQLInsertion_log.txt",
                     DateTime.Now.ToString() + "      " + Error + Environment.NewLine);
 
 
-                    IEnumerable<string> logFilesLessThanaMB = Directory.EnumerateFiles(m_LogFolderpath, "*.txt");
-                    foreach (string s in logFilesLessThanaMB)
+                    IEnumerable<string> logFiles = Directory.EnumerateFiles(m_LogFolderpath, "*.txt");
+                    foreach (string s in logFiles)
                     {
 
                         if (File.Exists(s) && GetFileSizeInMB(s) > 1.0)
